@@ -31,6 +31,8 @@ namespace PhotoStorage {
         public event SavedPhoto EndSave;
         public event EventHandler<Bitmap> EndLoadPhoto;
 
+        public static string ImageService = "http://backend.photo-archive.example/v1/";
+
         private readonly string _server;
         private readonly List<Bitmap> _cachBmp;
 
@@ -105,7 +107,10 @@ namespace PhotoStorage {
                     streamWriter.Flush();
                     streamWriter.Close();
 
-                    string end = new StreamReader(((HttpWebResponse)httpWebRequest2.GetResponse()).GetResponseStream()).ReadToEnd();
+                    string end;
+                    using (var streamReader = new StreamReader(((HttpWebResponse)httpWebRequest2.GetResponse()).GetResponseStream())) {
+                        end = streamReader.ReadToEnd();
+                    }
                     // The server body is checked for the text "No such file" before deserializing.
                     // Otherwise it must be JSON with a "photo" field holding base64 bytes, as
                     // Newtonsoft.Json handles byte[].
@@ -119,7 +124,7 @@ namespace PhotoStorage {
 
         private static Task<Bitmap> Load(string id) {
             return Task.Run(() => {
-                string url = $"http://backend.photo-archive.example/v1/imagesshow?file=" + id +
+                string url = $"{ImageService}imagesshow?file=" + id +
                              "&hash=YOUR_ACCESS_HASH";
                 using (WebClient wc = new WebClient()) {
                     try {
