@@ -90,7 +90,7 @@ namespace PhotoStorage.Tests {
             var said = new TaskCompletionSource<string>();
             repo.EndSave += text => said.TrySetResult(text);
             Assert.Equal("error", await repo.SavePhoto(new Bitmap(5, 5), Param("15")));
-            Assert.StartsWith("Error: ", await said.Task);
+            Assert.StartsWith("Error: ", await Arrived(said));
         }
 
         [Fact]
