@@ -33,6 +33,8 @@ namespace PhotoStorage {
 
         public static string ImageService = "http://backend.photo-archive.example/v1/";
 
+        private static readonly object _outputLock = new object();
+
         private readonly string _server;
         private readonly List<Bitmap> _cachBmp;
 
@@ -143,7 +145,11 @@ namespace PhotoStorage {
                         byte[] newraw = new byte[rawImage.Length - yard];
                         Array.Copy(rawImage, yard, newraw, 0, newraw.Length);
                         using (var imageStream = Image.FromStream(new MemoryStream(newraw))) {
-                            imageStream.Save("output.jpg", System.Drawing.Imaging.ImageFormat.Jpeg);
+                            // Loads run at the same time on pool threads, so the writes of this one
+                            // file are taken in turn.
+                            lock (_outputLock) {
+                                imageStream.Save("output.jpg", System.Drawing.Imaging.ImageFormat.Jpeg);
+                            }
                             // The Bitmap copy is taken before the using block disposes the decoded
                             // image, so the returned bitmap does not depend on that image or its
                             // stream.
@@ -217,16 +223,23 @@ namespace PhotoStorage {
             // saves running at the same time are unlikely to write to the same temp file in the
             // working directory.
             var path = $"{DateTime.Now.Millisecond}{new Random().Next()}.jpg";
-            var temp = new Bitmap(img);
-            temp.Save(path, System.Drawing.Imaging.ImageFormat.Jpeg);
-            byte[] buff = File.ReadAllBytes(path);
-            File.Delete(path);
-            return buff;
+            try {
+                using (var temp = new Bitmap(img)) {
+                    temp.Save(path, System.Drawing.Imaging.ImageFormat.Jpeg);
+                }
+                byte[] buff = File.ReadAllBytes(path);
+                return buff;
+            } finally {
+                File.Delete(path);
+            }
         }
 
         private static Bitmap ByteArrayConverter(byte[] bt) {
-            using (var ms = new MemoryStream(bt)) {
-                return new Bitmap(ms);
+            // A Bitmap made from a stream reads it for as long as it lives, so a copy is returned
+            // before the stream is disposed.
+            using (var ms = new MemoryStream(bt))
+            using (var image = new Bitmap(ms)) {
+                return new Bitmap(image);
             }
         }
     }
