@@ -36,11 +36,11 @@ namespace PhotoStorage {
         private static readonly object _outputLock = new object();
 
         private readonly string _server;
-        private readonly List<Bitmap> _cachBmp;
+        private readonly List<Bitmap> _cachedBitmaps;
 
         public PhotoRepository(string server) {
             _server = server;
-            _cachBmp = new List<Bitmap>();
+            _cachedBitmaps = new List<Bitmap>();
         }
 
         public Bitmap LoadDriverPhoto(int id) {
@@ -49,7 +49,7 @@ namespace PhotoStorage {
                 // A cached bitmap is matched by its Tag, which is set to "photo"+id when the image
                 // service load completes. On a miss this returns null at once and the bitmap
                 // arrives later through EndLoadPhoto.
-                foreach (var bit in _cachBmp.Where(x => string.Equals(name, (string)x.Tag))) {
+                foreach (var bit in _cachedBitmaps.Where(x => string.Equals(name, (string)x.Tag))) {
                     return bit;
                 }
                 LoadFromQuaratra(id.ToString());
@@ -63,10 +63,10 @@ namespace PhotoStorage {
             try {
                 // A cached bitmap is matched by Tag == param.Name. On a miss this returns null at
                 // once and the result comes later through EndLoading with param.Target.
-                foreach (var bit in _cachBmp.Where(x => string.Equals(param.Name, (string)x.Tag))) {
+                foreach (var bit in _cachedBitmaps.Where(x => string.Equals(param.Name, (string)x.Tag))) {
                     return bit;
                 }
-                LoadFromSrver(param);
+                LoadFromServer(param);
                 return null;
             } catch {
                 return null;
@@ -78,31 +78,31 @@ namespace PhotoStorage {
         /// the handler, is not caught by the try in LoadPhoto, because that call has already
         /// returned.
         /// </summary>
-        private async void LoadFromSrver(PhotoParam param) {
+        private async void LoadFromServer(PhotoParam param) {
             var res = await Load(param);
             // Load never yields null: on failure it returns a 10x10 bitmap, and that placeholder
             // is cached under this name too, so later LoadPhoto calls return it without asking the
             // server again.
             res.Tag = param.Name;
-            _cachBmp.Add(res);
+            _cachedBitmaps.Add(res);
             EndLoading?.Invoke(res, param.Target);
         }
 
         private async void LoadFromQuaratra(string id) {
             var res = (await Load(id));
             res.Tag = "photo"+id;
-            _cachBmp.Add(res);
+            _cachedBitmaps.Add(res);
             EndLoadPhoto?.Invoke(this, res);
         }
 
         private Task<Bitmap> Load(PhotoParam param) {
             return  Task.Run(()=>{
                 try {
-                    HttpWebRequest httpWebRequest2 = (HttpWebRequest)WebRequest.Create(_server+"get.php/");
-                    httpWebRequest2.ContentType = "application/json";
-                    httpWebRequest2.Method = "POST";
+                    HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(_server+"get.php/");
+                    httpWebRequest.ContentType = "application/json";
+                    httpWebRequest.Method = "POST";
 
-                    StreamWriter streamWriter = new StreamWriter(httpWebRequest2.GetRequestStream());
+                    StreamWriter streamWriter = new StreamWriter(httpWebRequest.GetRequestStream());
                     var photoDto = new PhotoDto {Name = param.Name, Date = param.Date.ToString("yyyyMMdd"), Type = param.Type};
                     string obj = JsonConvert.SerializeObject(photoDto);
                     streamWriter.Write(obj);
@@ -110,7 +110,7 @@ namespace PhotoStorage {
                     streamWriter.Close();
 
                     string end;
-                    using (var streamReader = new StreamReader(((HttpWebResponse)httpWebRequest2.GetResponse()).GetResponseStream())) {
+                    using (var streamReader = new StreamReader(((HttpWebResponse)httpWebRequest.GetResponse()).GetResponseStream())) {
                         end = streamReader.ReadToEnd();
                     }
                     // The server body is checked for the text "No such file" before deserializing.
@@ -131,29 +131,29 @@ namespace PhotoStorage {
                 using (WebClient wc = new WebClient()) {
                     try {
                         byte[] rawImage = wc.DownloadData(url);
-                        int yard = 0;
+                        int offset = 0;
                         for (int i = 0; i < 100; i++) {
                             // Finds the JPEG start-of-image marker (FF D8 FF) within the first 100
-                            // bytes and drops anything before it. If no marker is found, yard
+                            // bytes and drops anything before it. If no marker is found, offset
                             // stays 0 and the whole buffer is used. A response shorter than 102
                             // bytes throws here and yields the 10x10 placeholder.
                             if (rawImage[i] == 0xFF && rawImage[i + 1] == 0xD8 && rawImage[i + 2] == 0xFF) {
-                                yard = i;
+                                offset = i;
                                 break;
                             }
                         }
-                        byte[] newraw = new byte[rawImage.Length - yard];
-                        Array.Copy(rawImage, yard, newraw, 0, newraw.Length);
-                        using (var imageStream = Image.FromStream(new MemoryStream(newraw))) {
+                        byte[] newraw = new byte[rawImage.Length - offset];
+                        Array.Copy(rawImage, offset, newraw, 0, newraw.Length);
+                        using (var image = Image.FromStream(new MemoryStream(newraw))) {
                             // Loads run at the same time on pool threads, so the writes of this one
                             // file are taken in turn.
                             lock (_outputLock) {
-                                imageStream.Save("output.jpg", System.Drawing.Imaging.ImageFormat.Jpeg);
+                                image.Save("output.jpg", System.Drawing.Imaging.ImageFormat.Jpeg);
                             }
                             // The Bitmap copy is taken before the using block disposes the decoded
                             // image, so the returned bitmap does not depend on that image or its
                             // stream.
-                            return new Bitmap(imageStream);
+                            return new Bitmap(image);
                         }
                     } catch  {
                         return new Bitmap(10, 10);
@@ -164,7 +164,7 @@ namespace PhotoStorage {
 
         /// <summary>
         /// The default value of target only applies when a caller invokes the delegate directly.
-        /// LoadFromSrver always passes param.Target.
+        /// LoadFromServer always passes param.Target.
         /// </summary>
         public delegate void NewPhoto(Bitmap bmp, PhotoType target = PhotoType.Face);
         public delegate void SavedPhoto(string result);
@@ -173,20 +173,20 @@ namespace PhotoStorage {
             // Only the first cache entry with this name is replaced, and the loop breaks right
             // after Remove so the enumeration is not resumed over the changed list. If no entry
             // matches, the cache is left as it is.
-            foreach (var bit in _cachBmp.Where(x => string.Equals(param.Name, (string)x.Tag))) {
+            foreach (var bit in _cachedBitmaps.Where(x => string.Equals(param.Name, (string)x.Tag))) {
                 var t = bit.Tag;
-                _cachBmp.Remove(bit);
-                _cachBmp.Add(new Bitmap(photo) { Tag = t });
+                _cachedBitmaps.Remove(bit);
+                _cachedBitmaps.Add(new Bitmap(photo) { Tag = t });
                 break;
             }
 
             return Task.Run(() => {
                 try {
-                    HttpWebRequest httpWebRequest2 = (HttpWebRequest)WebRequest.Create(_server+"set.php/");
-                    httpWebRequest2.ContentType = "application/json";
-                    httpWebRequest2.Method = "POST";
+                    HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(_server+"set.php/");
+                    httpWebRequest.ContentType = "application/json";
+                    httpWebRequest.Method = "POST";
 
-                    StreamWriter streamWriter = new StreamWriter(httpWebRequest2.GetRequestStream());
+                    StreamWriter streamWriter = new StreamWriter(httpWebRequest.GetRequestStream());
                     var photoDto = new PhotoDto {
                         Name = param.Name,
                         Date = param.Date.ToString("yyyyMMdd"),
@@ -198,7 +198,7 @@ namespace PhotoStorage {
                     streamWriter.Flush();
                     streamWriter.Close();
 
-                    var httpResponse = (HttpWebResponse)httpWebRequest2.GetResponse();
+                    var httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
                     using (var streamReader = new StreamReader(httpResponse.GetResponseStream())) {
                         return streamReader.ReadToEnd();
                     }
