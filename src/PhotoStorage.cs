@@ -89,7 +89,7 @@ namespace PhotoStorage {
         }
 
         private async void LoadFromQuaratra(string id) {
-            var res = (await Load(id));
+            var res = await Load(id);
             res.Tag = "photo"+id;
             _cachedBitmaps.Add(res);
             EndLoadPhoto?.Invoke(this, res);
@@ -104,13 +104,12 @@ namespace PhotoStorage {
 
                     StreamWriter streamWriter = new StreamWriter(httpWebRequest.GetRequestStream());
                     var photoDto = new PhotoDto {Name = param.Name, Date = param.Date.ToString("yyyyMMdd"), Type = param.Type};
-                    string obj = JsonConvert.SerializeObject(photoDto);
-                    streamWriter.Write(obj);
+                    streamWriter.Write(JsonConvert.SerializeObject(photoDto));
                     streamWriter.Flush();
                     streamWriter.Close();
 
                     string end;
-                    using (var streamReader = new StreamReader(((HttpWebResponse)httpWebRequest.GetResponse()).GetResponseStream())) {
+                    using (var streamReader = new StreamReader(httpWebRequest.GetResponse().GetResponseStream())) {
                         end = streamReader.ReadToEnd();
                     }
                     // The server body is checked for the text "No such file" before deserializing.
@@ -174,9 +173,8 @@ namespace PhotoStorage {
             // after Remove so the enumeration is not resumed over the changed list. If no entry
             // matches, the cache is left as it is.
             foreach (var bit in _cachedBitmaps.Where(x => string.Equals(param.Name, (string)x.Tag))) {
-                var t = bit.Tag;
                 _cachedBitmaps.Remove(bit);
-                _cachedBitmaps.Add(new Bitmap(photo) { Tag = t });
+                _cachedBitmaps.Add(new Bitmap(photo) { Tag = bit.Tag });
                 break;
             }
 
@@ -193,13 +191,11 @@ namespace PhotoStorage {
                         Type = param.Type,
                         Photo = ImageToByte(photo)
                     };
-                    string obj = JsonConvert.SerializeObject(photoDto);
-                    streamWriter.Write(obj);
+                    streamWriter.Write(JsonConvert.SerializeObject(photoDto));
                     streamWriter.Flush();
                     streamWriter.Close();
 
-                    var httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
-                    using (var streamReader = new StreamReader(httpResponse.GetResponseStream())) {
+                    using (var streamReader = new StreamReader(httpWebRequest.GetResponse().GetResponseStream())) {
                         return streamReader.ReadToEnd();
                     }
                 } catch (Exception e) {
@@ -227,8 +223,7 @@ namespace PhotoStorage {
                 using (var temp = new Bitmap(img)) {
                     temp.Save(path, System.Drawing.Imaging.ImageFormat.Jpeg);
                 }
-                byte[] buff = File.ReadAllBytes(path);
-                return buff;
+                return File.ReadAllBytes(path);
             } finally {
                 File.Delete(path);
             }
