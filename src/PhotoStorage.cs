@@ -135,7 +135,7 @@ namespace PhotoStorage {
                             // Finds the JPEG start-of-image marker (FF D8 FF) within the first 100
                             // bytes and drops anything before it. If no marker is found, offset
                             // stays 0 and the whole buffer is used. A response shorter than 102
-                            // bytes throws here and yields the 10x10 placeholder.
+                            // bytes that holds no marker throws here and yields the 10x10 placeholder.
                             if (rawImage[i] == 0xFF && rawImage[i + 1] == 0xD8 && rawImage[i + 2] == 0xFF) {
                                 offset = i;
                                 break;
